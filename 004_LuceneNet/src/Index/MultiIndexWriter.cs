@@ -1,5 +1,3 @@
-using Alachisoft.NCache.Common;
-using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.Common.Extensibility.Server;
 using Alachisoft.NCache.Common.Threading;
 using Lucene.Net.Analysis;
@@ -180,7 +178,7 @@ namespace Lucene.Net.Index
                     directory = _directory.GetAndCreateDirectory(bucketId);
                     if (directory != null)
                     {
-                        indexWriter = new IndexWriter(directory, new IndexWriterConfig(_conf.matchVersion, Analyzer), bucketId);
+                        indexWriter = new IndexWriter(directory, new IndexWriterConfig(_conf.matchVersion, Analyzer));
                      }
 
                     if (indexWriter != null)
@@ -769,7 +767,7 @@ namespace Lucene.Net.Index
                         lock (_lockObject)
                         {
                             IndexReader reader = null;
-                                reader =   writer.GetReader();
+                                reader =   writer.GetReader(true);
                                 if (reader != null)
                                 {
                                     readers.Add(reader);
@@ -842,7 +840,7 @@ namespace Lucene.Net.Index
             if (this.LocalBucketIds.Count > 0)
             {
                 IndexWriter w = this.GetWriter(this.LocalBucketIds[0]);
-                return w?.NextMerge();
+                return w?.GetNextMerge();
             }
             return onMerge;
         }
@@ -1178,7 +1176,7 @@ namespace Lucene.Net.Index
             IndexWriter w = this.GetWriter(bucketId, true);
             if (w != null)
             {
-                return w.GetReader();
+                return w.GetReader(true);
             }
             return null;
         }

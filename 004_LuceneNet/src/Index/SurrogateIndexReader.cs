@@ -1,13 +1,11 @@
 using Lucene.Net.Documents;
 using Lucene.Net.Store;
-using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Extensibility;
 using Alachisoft.NCache.Common.Extensibility.Client.RPC;
 using Alachisoft.NCache.Common.Extensibility.Server;
 using Alachisoft.NCache.Common.Module;
 using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Extensibility.Module;
-using Alachisoft.NCache.Lucene.Common;
 using Alachisoft.NCache.Caching;
 using Newtonsoft.Json;
 using System;
@@ -237,12 +235,12 @@ namespace Lucene.Net.Index
                 // type. Otherwise "as" yields null and the member access throws
                 // NullReferenceException.
                 case "GetIndexCommit":
-                    surrogateResponse.Response = (_indexReader as StandardDirectoryReader).IndexCommit;
+                    surrogateResponse.Response = (_indexReader as DirectoryReader).IndexCommit;
                     surrogateResponse.Success = true;
                     break;
 
                 case "GetVersion":
-                    surrogateResponse.Response = (_indexReader as StandardDirectoryReader).Version;
+                    surrogateResponse.Response = (_indexReader as DirectoryReader).Version;
                     surrogateResponse.Success = true;
                     break;
 
@@ -267,13 +265,13 @@ namespace Lucene.Net.Index
                     break;
 
                 case "GetMaxDoc":
-                    int maxDoc = _indexReader.IntMaxDoc;
+                    int maxDoc = _indexReader.MaxDoc;
                     surrogateResponse.Response = maxDoc;
                     surrogateResponse.Success = true;
                     break;
 
                 case "GetNumDocs":
-                    int numDocs = _indexReader.IntNumDocs;
+                    int numDocs = _indexReader.NumDocs;
                     surrogateResponse.Response = numDocs;
                     surrogateResponse.Success = true;
                     break;

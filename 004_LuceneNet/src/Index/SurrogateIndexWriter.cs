@@ -9,7 +9,6 @@ using Lucene.Net.Analysis;
 using Lucene.Net.Index;
 using Alachisoft.NCache.Common.Net;
 using Lucene.Net.Util;
-using Alachisoft.NCache.Common.Logger;
 using Lucene.Net.Search;
 using Lucene.Net.Support;
 using Lucene.Net.Extensibility;
@@ -17,23 +16,16 @@ using Alachisoft.NCache.Common.Extensibility.Server;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Extensibility.Module;
 using Alachisoft.NCache.Common.Enum;
-using LuceneStopWatch = Lucene.Net.Support.Stopwatch;
 using NcacheEnum = Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Caching;
 using System.Threading;
-using Alachisoft.NCache.Common.Logger.Lucene;
+using ThreadInterruptedException = System.Threading.ThreadInterruptedException;
 using System.Runtime.Serialization.Json;
-using Lucene.Net.Common.Utilities;
 
-using Alachisoft.NCache.Common.DataStructures.Clustered;
 using System.IO;
-using Alachisoft.NCache.Common.Clusterable;
 using Alachisoft.NCache.LuceneCachingModule;
-using Alachisoft.NCache.Runtime;
-using Alachisoft.NCache.Common.Collections;
 
 using Alachisoft.NCache.Common.Module;
-using Alachisoft.NCache.Common.Monitoring;
 
 namespace Lucene.Net.Index
 {
@@ -1019,7 +1011,7 @@ namespace Lucene.Net.Index
             {
                 SurrogateIndexReader tempReader = arguments[i] as SurrogateIndexReader;
                 multiReader.Add(tempReader.WrappedInstance as MultiReader);
-                allbucketIds.AddAll(tempReader.NCacheDirectory.PermanentLocalBucketIds);
+                allbucketIds.UnionWith(tempReader.NCacheDirectory.PermanentLocalBucketIds);
             }
             // Indexes are merged per partition, across all sources that hold that partition.
             // Sources lacking a partition are skipped.
@@ -1050,7 +1042,7 @@ namespace Lucene.Net.Index
             {
                 SurrogateNCacheDirectory tempDirectory = arguments[i] as SurrogateNCacheDirectory;
                 DirectoryManager temDirMgnr = tempDirectory.WrappedInstance as DirectoryManager;
-                allbucketIds.AddAll(temDirMgnr.PermanentLocalBucketIds);
+                allbucketIds.UnionWith(temDirMgnr.PermanentLocalBucketIds);
                 multiDir.Add(temDirMgnr);
             }
             //allbucketids now contains all the bucket ids found in all the directories. we need to iterate on bucketids then get alldirectories for that specif bucket from all existing directory manangers
@@ -1305,6 +1297,7 @@ namespace Lucene.Net.Index
 
         public void DisposeWriter()
         {
+            _indexWriters.Dispose();
         }
 
         public void EnqueueLoggedOperation(Operation operation)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Alachisoft.NCache.Management;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
 using Lucene.Net.Search;
@@ -12,10 +11,7 @@ using Lucene.Net.Index.Extensions;
 using Alachisoft.NCache.Extensibility.Module;
 using Alachisoft.NCache.Common.Extensibility.Server;
 using Alachisoft.NCache.Caching;
-using Alachisoft.NCache.Common.Lucene.Queries;
-using Alachisoft.NCache.Common.Lucene.Queries.Util;
 using Lucene.Net.Codecs;
-using static Alachisoft.NCache.Common.Util.CommonConstant;
 
 namespace Lucene.Net.Index
 {

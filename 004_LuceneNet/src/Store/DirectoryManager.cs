@@ -1,4 +1,3 @@
-using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Extensibility.Module;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using Alachisoft.NCache.Common.Extensibility;
 using Alachisoft.NCache.Common.Extensibility.Server;
 using Alachisoft.NCache.Common.Module;
 using Alachisoft.NCache.Extensibility.Module;
