@@ -37,7 +37,7 @@ namespace Lucene.Net.Analysis.Cjk
                 {
                     // default set should always be present as it is part of the
                     // distribution (JAR)
-                    throw new RuntimeException("Unable to load default stopword set", ex);
+                    throw new LuceneException("Unable to load default stopword set", ex);
                 }
             }
         }

@@ -34,7 +34,7 @@ namespace Lucene.Net.Analysis.Eu
                 {
                     // default set should always be present as it is part of the
                     // distribution (JAR)
-                    throw new RuntimeException("Unable to load default stopword set", ex);
+                    throw new LuceneException("Unable to load default stopword set", ex);
                 }
             }
         }
