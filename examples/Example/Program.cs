@@ -1,14 +1,31 @@
 // The host's part for the search program's libraries: it does what the cache server and the
 // client would do, and prints what the parts answer.
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Common.Module;
+using Alachisoft.NCache.Common.Net;
+using Alachisoft.NCache.Extensibility.Module;
 using Lucene.Linq.Azure;
+using Lucene.Net.Analysis;
+using Lucene.Net.Analysis.TokenAttributes;
+using Lucene.Net.Documents;
+using Lucene.Net.Index;
+using Lucene.Net.Search;
+using Lucene.Net.Store;
+using Lucene.Net.Util;
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Text;
 
 class Program
 {
     static void Main(string[] args)
     {
+        string root = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "search-example-" + Guid.NewGuid().ToString("N"));
         Compression();
+        Analyzers();
+        IndexModule(root);
     }
 
     static void Compression()
@@ -18,5 +35,77 @@ class Program
         byte[] compressed = adapter.Compress(text);
         Console.WriteLine("Deflate: {0} bytes compressed to {1} bytes", text.Length, compressed.Length);
         Console.WriteLine("Deflate: back again: " + Encoding.UTF8.GetString(adapter.Uncompress(compressed)));
+    }
+
+    static void Analyzers()
+    {
+        var sentences = new (Analyzer, string)[]
+        {
+            (new Lucene.Net.Analysis.En.EnglishAnalyzer(LuceneVersion.LUCENE_48), "The foxes are running into the woods"),
+            (new Lucene.Net.Analysis.Es.SpanishAnalyzer(LuceneVersion.LUCENE_48), "Los niños juegan en el parque con sus amigos"),
+            (new Lucene.Net.Analysis.Fi.FinnishAnalyzer(LuceneVersion.LUCENE_48), "Kissat ja koirat ovat talossa"),
+            (new Lucene.Net.Analysis.Eu.BasqueAnalyzer(LuceneVersion.LUCENE_48), "Etxeak eta mendiak ederrak dira"),
+            (new Lucene.Net.Analysis.Fa.PersianAnalyzer(LuceneVersion.LUCENE_48), "کتاب‌ها در کتابخانه است"),
+            (new Lucene.Net.Analysis.Ckb.SoraniAnalyzer(LuceneVersion.LUCENE_48), "کتابەکان لە ماڵەوەن"),
+            (new Lucene.Net.Analysis.Cjk.CJKAnalyzer(LuceneVersion.LUCENE_48), "我的中文书 と 東京の大学"),
+        };
+        foreach (var (analyzer, sentence) in sentences)
+            Console.WriteLine("{0}: {1}", analyzer.GetType().Name, string.Join(" ", Terms(analyzer, sentence)));
+    }
+
+    static List<string> Terms(Analyzer analyzer, string text)
+    {
+        var terms = new List<string>();
+        using (TokenStream stream = analyzer.GetTokenStream("body", text))
+        {
+            var term = stream.AddAttribute<ICharTermAttribute>();
+            stream.Reset();
+            while (stream.IncrementToken())
+                terms.Add(term.ToString());
+            stream.End();
+        }
+        return terms;
+    }
+
+    static Document KeyedDocument(string key, string body)
+    {
+        var document = new Document();
+        if (key != null)
+            document.Add(new StringField(ModuleUtil.DocumentKey, key, Field.Store.YES));
+        document.Add(new TextField("body", body, Field.Store.YES));
+        return document;
+    }
+
+    static void IndexModule(string root)
+    {
+        // The cache server's part: one node on 127.0.0.1 that owns four buckets.
+        var context = new CacheContext(CacheTopology.Local, new Address("127.0.0.1", 9800), 4);
+        var analyzer = new Lucene.Net.Analysis.En.EnglishAnalyzer(LuceneVersion.LUCENE_48);
+        var directory = new SurrogateNCacheDirectory("directory-1", root, "docs", "client-1", NoLockFactory.GetNoLockFactory(), context, null);
+        var writer = new SurrogateIndexWriter("writer-1", directory, new IndexWriterConfig(LuceneVersion.LUCENE_48, analyzer), context, null, null);
+        writer.InitializeAsync();
+
+        writer.InvokeMethod("AddDocument", 1, new object[] { KeyedDocument("doc-1", "Searching the distributed index"), analyzer }, null);
+        writer.InvokeMethod("AddDocument", 1, new object[] { KeyedDocument("doc-2", "A cache keeps the index close"), analyzer }, null);
+        writer.InvokeMethod("AddDocument", 1, new object[] { KeyedDocument("doc-3", "Each bucket searches its own index"), analyzer }, null);
+        writer.InvokeMethod("Commit", 0, new object[0], null);
+
+        var reader = (SurrogateIndexReader)writer.InvokeMethod("GetReader", 0, new object[] { "reader-1" }, null).Response;
+        Console.WriteLine("Index: folder " + root);
+        Console.WriteLine("Index: documents: " + reader.InvokePropertyGetter("GetNumDocs").Response);
+        var searcher = new IndexSearcher((IndexReader)reader.WrappedInstance);
+        var hits = searcher.Search(new TermQuery(new Term("body", "search")), 10).ScoreDocs;
+        Console.WriteLine("Index: 'search' finds: " + string.Join(", ", hits.Select(hit => searcher.Doc(hit.Doc).Get(ModuleUtil.DocumentKey)).OrderBy(key => key)));
+
+        try
+        {
+            writer.InvokeMethod("AddDocument", 1, new object[] { KeyedDocument(null, "A document without a key"), analyzer }, null);
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("Index: a document without a key: " + ex.Message);
+        }
+        reader.Dispose();
+        writer.Dispose();
     }
 }
