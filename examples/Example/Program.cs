@@ -10,8 +10,10 @@ using Lucene.Net.Analysis.TokenAttributes;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
 using Lucene.Net.Search;
+using Lucene.Net.Spatial;
 using Lucene.Net.Store;
 using Lucene.Net.Util;
+using Spatial4n.Core.Shapes;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -106,6 +108,29 @@ class Program
             Console.WriteLine("Index: a document without a key: " + ex.Message);
         }
         reader.Dispose();
+
+        Spatial(writer, analyzer);
         writer.Dispose();
+    }
+
+    static SpatialDocument Place(string key, double x, double y)
+    {
+        return new SpatialDocument() { Document = KeyedDocument(key, "place"), Shapes = new IShape[] { new Point(x, y) } };
+    }
+
+    static void Spatial(SurrogateIndexWriter writer, Analyzer analyzer)
+    {
+        var strategy = new PointStrategy("place");
+        writer.InvokeMethod("WriteSpatialDocumentToIndex", 1, new object[] { Place("oslo", 10.75, 59.91), strategy, analyzer }, null);
+        writer.InvokeMethod("WriteSpatialDocumentToIndex", 1, new object[] { Place("madrid", -3.70, 40.42), strategy, analyzer }, null);
+        writer.InvokeMethod("WriteSpatialDocumentsToIndex", 1, new object[] { new[] { Place("lima", -77.04, -12.05), Place("tokyo", 139.69, 35.69) }, strategy, analyzer }, null);
+        writer.InvokeMethod("Commit", 0, new object[0], null);
+
+        using (var reader = (SurrogateIndexReader)writer.InvokeMethod("GetReader", 0, new object[] { "reader-2" }, null).Response)
+        {
+            var searcher = new IndexSearcher((IndexReader)reader.WrappedInstance);
+            foreach (var document in searcher.Search(new TermQuery(new Term("body", "place")), 10).ScoreDocs.Select(hit => searcher.Doc(hit.Doc)).OrderBy(doc => doc.Get(ModuleUtil.DocumentKey)))
+                Console.WriteLine("Spatial: {0} at ({1}, {2})", document.Get(ModuleUtil.DocumentKey), document.GetField("place_x").GetDoubleValue(), document.GetField("place_y").GetDoubleValue());
+        }
     }
 }
