@@ -2,7 +2,6 @@ using Alachisoft.NCache.Common.Extensibility.Server;
 using Lucene.Net.Support;
 using System;
 using System.Collections;
-using Alachisoft.NCache.Common.Extensibility;
 using Alachisoft.NCache.Common.Module;
 using Alachisoft.NCache.Common.Net;
 using System.Collections.Generic;

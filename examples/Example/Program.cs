@@ -8,6 +8,8 @@ using Lucene.Linq.Azure;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.TokenAttributes;
 using Lucene.Net.Documents;
+using Lucene.Net.Facet;
+using Lucene.Net.Facet.Taxonomy.Directory;
 using Lucene.Net.Index;
 using Lucene.Net.Search;
 using Lucene.Net.Spatial;
@@ -110,7 +112,31 @@ class Program
         reader.Dispose();
 
         Spatial(writer, analyzer);
+        Facets(writer, analyzer, context, root);
         writer.Dispose();
+    }
+
+    static void Facets(SurrogateIndexWriter writer, Analyzer analyzer, CacheContext context, string root)
+    {
+        var config = new FacetsConfig();
+        using var taxonomyWriter = new DirectoryTaxonomyWriter(FSDirectory.Open(Path.Combine(root, "taxonomy")));
+        foreach (var (key, category) in new[] { ("book-1", "Books"), ("book-2", "Books"), ("film-1", "Films") })
+        {
+            Document document = KeyedDocument(key, "product");
+            document.Add(new FacetField("Category", category));
+            writer.InvokeMethod("AddDocument", 3, new object[] { document, config, taxonomyWriter, analyzer }, null);
+        }
+        writer.InvokeMethod("Commit", 0, new object[0], null);
+        taxonomyWriter.Commit();
+
+        using var reader = (SurrogateIndexReader)writer.InvokeMethod("GetReader", 0, new object[] { "reader-3" }, null).Response;
+        var searcher = new SurrogateIndexSearcher("searcher-1", reader);
+        var collector = new SurrogateFacetsCollector("collector-1", false, context);
+        SurrogateFacetsCollector.Search(new object[] { searcher, new TermQuery(new Term("body", "product")), 10, collector }, 1);
+        using var taxonomyReader = new DirectoryTaxonomyReader(taxonomyWriter);
+        var facets = new SurrogateFastTaxonomyFacetCounts("facets-1", collector.NCacheFacetsCollector, taxonomyReader, config);
+        Console.Write("Facets: " + facets.InvokeMethod("GetTopChildren", 0, new object[] { 10, "Category", new string[0] }, null).Response);
+        Console.WriteLine("Facets: Books: " + facets.InvokeMethod("GetSpecificValue", 0, new object[] { "Category", new[] { "Books" } }, null).Response);
     }
 
     static SpatialDocument Place(string key, double x, double y)
