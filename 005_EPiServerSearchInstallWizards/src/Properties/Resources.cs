@@ -1,6 +1,5 @@
 namespace EPiServer.Search.Install.Properties
 {
-	using System;
 	using System.Drawing;
 	using System.Globalization;
 	using System.IO;
@@ -34,15 +33,6 @@ namespace EPiServer.Search.Install.Properties
 			}
 		}
 
-		/// <summary>
-		/// Overrides the current thread's CurrentUICulture property for all
-		/// resource lookups using this strongly typed resource class.
-		/// </summary>
-		internal static CultureInfo Culture
-		{
-			get { return resourceCulture; }
-			set { resourceCulture = value; }
-		}
 
 		/// <summary>
 		/// Looks up a localized string similar to Index folder.
