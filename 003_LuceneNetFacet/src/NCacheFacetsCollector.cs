@@ -13,7 +13,6 @@ namespace Lucene.Net.Facet
     /// </summary>
     public class NCacheFacetsCollector : FacetsCollector, ICollector, IDisposable
     {
-        private readonly bool _keepScores;
         private readonly CacheContext _cacheContext;
         private AtomicReaderContext _context;
         private Scorer _scorer;
@@ -21,7 +20,6 @@ namespace Lucene.Net.Facet
 
         public NCacheFacetsCollector(bool keepScores, CacheContext cacheContext) : base(keepScores)
         {
-            _keepScores = keepScores;
             _cacheContext = cacheContext;
         }
 
@@ -52,7 +50,7 @@ namespace Lucene.Net.Facet
                 int bucketId = GetBucketId(_context);
                 if (!FacetsCollectors.TryGetValue(bucketId, out _bucketCollector))
                 {
-                    _bucketCollector = new FacetsCollector(_keepScores);
+                    _bucketCollector = new FacetsCollector(KeepScores);
                     FacetsCollectors.Add(bucketId, _bucketCollector);
                 }
                 _bucketCollector.SetNextReader(_context);
