@@ -34,7 +34,7 @@ public class DirectoryTests
         using var host = new IndexHost();
         host.Call("AddDocument", 1, IndexHost.Doc(host.KeyIn(0), "lead"), host.Analyzer);
         host.Call("Commit", 0);
-        string leadFolder = Path.Combine(host.Root, "docs", "docs-0");
+        string leadFolder = host.BucketFolder(0);
         object Call(string method, params object[] arguments) => host.IndexDirectory.InvokeMethod(method, 0, arguments, null).Response;
 
         Assert.Equal(System.IO.Directory.GetFiles(leadFolder).Select(Path.GetFileName).OrderBy(name => name), ((string[])Call("ListAll")).OrderBy(name => name));

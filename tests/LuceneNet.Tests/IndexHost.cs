@@ -78,10 +78,16 @@ sealed class IndexHost : IDisposable
         return Keys(new MatchAllDocsQuery());
     }
 
+    /// <summary>The folder in which a bucket of a local index keeps its files.</summary>
+    public string BucketFolder(int bucket, string indexName = "docs")
+    {
+        return System.IO.Path.Combine(Root, indexName, indexName + "-" + bucket);
+    }
+
     /// <summary>The number of documents committed in the folder of one bucket.</summary>
     public int DocsInBucketFolder(int bucket, string indexName = "docs")
     {
-        using (var folder = FSDirectory.Open(System.IO.Path.Combine(Root, indexName, indexName + "-" + bucket)))
+        using (var folder = FSDirectory.Open(BucketFolder(bucket, indexName)))
         using (var reader = DirectoryReader.Open(folder))
             return reader.NumDocs;
     }

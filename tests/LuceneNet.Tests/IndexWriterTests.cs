@@ -139,7 +139,7 @@ public class IndexWriterTests
         host.Call("Commit", 0);
         host.Call("ForceMerge", 0, 1, true);
         host.Call("Commit", 0);
-        using (var folder = Lucene.Net.Store.FSDirectory.Open(System.IO.Path.Combine(host.Root, "docs", "docs-0")))
+        using (var folder = Lucene.Net.Store.FSDirectory.Open(host.BucketFolder(0)))
         using (var reader = DirectoryReader.Open(folder))
         {
             Assert.Single(reader.Leaves);

@@ -2,7 +2,6 @@ using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.LuceneCachingModule;
 using Lucene.Net.Index;
 using Lucene.Net.Store;
-using System.IO;
 using Xunit;
 
 public class StateTransferTests
@@ -32,7 +31,7 @@ public class StateTransferTests
         using var host = new IndexHost();
         host.Call("AddDocument", 1, IndexHost.Doc(host.KeyIn(3), "moved away"), host.Analyzer);
         host.Call("Commit", 0);
-        string folder = Path.Combine(host.Root, "docs", "docs-3");
+        string folder = host.BucketFolder(3);
 
         host.Writer.DeleteBucketData(3, folder);
 
@@ -73,7 +72,7 @@ public class StateTransferTests
         host.Writer.CommitBeforeStateTransfer(1);
 
         Assert.Equal(1, host.DocsInBucketFolder(1));
-        using (var uncommitted = FSDirectory.Open(Path.Combine(host.Root, "docs", "docs-2")))
+        using (var uncommitted = FSDirectory.Open(host.BucketFolder(2)))
             Assert.False(DirectoryReader.IndexExists(uncommitted));
         Assert.True(transfer.BucketTxfrLatch.IsAnyBitsSet(4));
         Assert.False(transfer.BucketTxfrLatch.IsAnyBitsSet(2));
