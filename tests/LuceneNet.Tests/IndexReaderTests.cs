@@ -1,10 +1,12 @@
 using Alachisoft.NCache.Common.Module;
+using Alachisoft.NCache.Common.Extensibility.Server;
 using Alachisoft.NCache.Common.Net;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
 using Lucene.Net.Search;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 public class IndexReaderTests
@@ -83,6 +85,21 @@ public class IndexReaderTests
         using var multi = new SurrogateMultiReader("multi", new List<SurrogateIndexReader> { first.Reader(), second.Reader() }, false, first.Context, null, typeof(MultiReader));
 
         Assert.Equal(3, multi.InvokePropertyGetter("GetNumDocs").Response);
+    }
+
+    [Fact]
+    public void AMultiReaderThatDoesNotCloseItsSubReadersLeavesThemOpenAndReleased()
+    {
+        using var host = new IndexHost();
+        host.Call("AddDocument", 1, IndexHost.Doc(host.KeyIn(0), "one"), host.Analyzer);
+        using var first = host.Reader("first");
+        using var second = host.Reader("second");
+
+        new SurrogateMultiReader("multi", new List<SurrogateIndexReader> { first, second }, false, host.Context, null, typeof(MultiReader)).Dispose();
+
+        Assert.Equal(1, new IndexSearcher((IndexReader)first.WrappedInstance).Search(new MatchAllDocsQuery(), 10).TotalHits);
+        var dependants = typeof(ServerSurrogateObject).GetField("_instancesOpened", BindingFlags.NonPublic | BindingFlags.Instance);
+        Assert.DoesNotContain("multi", ((IDictionary<string, ServerSurrogateObject>)dependants.GetValue(second)).Keys);
     }
 
     [Fact]

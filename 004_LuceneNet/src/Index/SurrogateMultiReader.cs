@@ -34,7 +34,7 @@ namespace Lucene.Net.Index
                 itemReader.AddDependentObjects(this);
             }
            // Sub-readers whose WrappedInstance is not an IndexReader add a null entry here.
-           _indexReader = new MultiReader(wrappedIndexReaders.ToArray());
+           _indexReader = new MultiReader(wrappedIndexReaders.ToArray(), closeSubReaders);
         }
 
 
@@ -46,7 +46,7 @@ namespace Lucene.Net.Index
         {
             foreach(SurrogateIndexReader reader in _surrogateIndexReaders )
             {
-                reader.RemoveDependantInstance(reader.ObjectUID);
+                reader.RemoveDependantInstance(ObjectUID);
             }
             if (_instancesOpened != null)
             {
