@@ -53,6 +53,19 @@ public class IndexWriterTests
     }
 
     [Fact]
+    public void UpdateDocumentsReplacesTheTermsDocumentsWithTheWholeBlock()
+    {
+        using var host = new IndexHost();
+        host.Call("AddDocument", 1, IndexHost.Doc(host.KeyIn(0), "block"), host.Analyzer);
+        string[] block = { host.KeyIn(1), host.KeyIn(1, 1), host.KeyIn(2) };
+
+        host.Call("UpdateDocuments", 2, new Term("body", "block"), block.Select(key => IndexHost.Doc(key, "block")).ToList(), host.Analyzer);
+        host.Call("Commit", 0);
+
+        Assert.Equal(block.OrderBy(key => key), host.AllKeys());
+    }
+
+    [Fact]
     public void ADocumentWithoutAKeyFailsTheCall()
     {
         using var host = new IndexHost();

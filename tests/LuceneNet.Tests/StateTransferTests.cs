@@ -1,7 +1,11 @@
 using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.LuceneCachingModule;
+using Lucene.Net.Documents;
 using Lucene.Net.Index;
 using Lucene.Net.Store;
+using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 
 public class StateTransferTests
@@ -40,23 +44,59 @@ public class StateTransferTests
         Assert.DoesNotContain(host.IndexDirectory.GetAllDirectories(), directory => ((FSDirectory)directory).Directory.Name == "docs-3");
     }
 
-    [Fact]
-    public void ABucketUnderTransferGetsNoLocalWritesInAPartitionedCache()
+    static IndexHost HostLoggingBucket(int bucket)
     {
-        using var host = new IndexHost(CacheTopology.Partitioned);
-        var transfer = new LockBucketInfo() { BucketId = 0, IndexName = "docs" };
+        var host = new IndexHost(CacheTopology.Partitioned);
+        var transfer = new LockBucketInfo() { BucketId = bucket, IndexName = "docs" };
         transfer.SetStatusBit(4, 0);
         host.Writer.HaltOperationForParticularBucket(transfer);
+        return host;
+    }
+
+    [Fact]
+    public void WritesToABucketUnderTransferAreLoggedAndWrittenOnceWhenLoggingStops()
+    {
+        using var host = HostLoggingBucket(0);
 
         host.Call("AddDocument", 1, IndexHost.Doc(host.KeyIn(0), "held"), host.Analyzer);
-        host.Call("AddDocument", 1, IndexHost.Doc(host.KeyIn(1), "written"), host.Analyzer);
+        host.Call("UpdateDocuments", 2, new Term("body", "block"), new List<Document> { IndexHost.Doc(host.KeyIn(0, 1), "block"), IndexHost.Doc(host.KeyIn(1), "block") }, host.Analyzer);
         host.Call("Commit", 0);
         Assert.Equal(new[] { host.KeyIn(1) }, host.AllKeys());
 
-        host.Writer.RemoveLockBucketInfo(0);
-        host.Call("AddDocument", 1, IndexHost.Doc(host.KeyIn(0, 1), "after"), host.Analyzer);
+        host.Writer.StopLoggingOperation(0);
         host.Call("Commit", 0);
-        Assert.Equal(2, host.AllKeys().Length);
+        Assert.Equal(new[] { host.KeyIn(0), host.KeyIn(0, 1), host.KeyIn(1) }.OrderBy(key => key), host.AllKeys());
+    }
+
+    [Fact]
+    public void ALoggedDocumentWhoseBucketHasMovedIsHandedToItsNewNode()
+    {
+        using var host = HostLoggingBucket(3);
+        var moved = IndexHost.Doc(host.KeyIn(3), "moved");
+        host.Call("AddDocument", 1, moved, host.Analyzer);
+
+        var otherNode = new Address("127.0.0.1", 9700);
+        host.Context.CachingModule.DistributionMgr.BucketOwners[3] = otherNode;
+        host.Writer.StopLoggingOperation(3);
+        host.Call("Commit", 0);
+
+        Assert.Empty(host.AllKeys());
+        var handed = Assert.Single(host.Context.CachingModule.ModuleOperations);
+        Assert.Equal(otherNode, handed.Key);
+        var call = (object[])handed.Value[3];
+        Assert.Equal("AddDocument", call[1]);
+        Assert.Same(moved, call[3]);
+    }
+
+    [Fact]
+    public void FinalizingAStateTransferCommits()
+    {
+        using var host = new IndexHost(CacheTopology.Partitioned);
+        host.Call("AddDocument", 1, IndexHost.Doc(host.KeyIn(2), "two"), host.Analyzer);
+
+        host.Writer.FinalizeStateTransfer();
+
+        Assert.Equal(1, host.DocsInBucketFolder(2));
     }
 
     [Fact]

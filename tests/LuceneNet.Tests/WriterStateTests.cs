@@ -102,6 +102,23 @@ public class ClusterTests
     }
 
     [Fact]
+    public void AMirrorWritesTheDocumentsOfTheActiveNode()
+    {
+        using var host = new IndexHost(CacheTopology.Replicated, context =>
+        {
+            context.IsStartedAsMirror = true;
+            context.ClusterIPMap[OtherNode] = OtherNode;
+            foreach (int bucket in context.CachingModule.DistributionMgr.BucketOwners.Keys.ToList())
+                context.CachingModule.DistributionMgr.BucketOwners[bucket] = OtherNode;
+        });
+
+        host.Call("AddDocument", 1, IndexHost.Doc(host.KeyIn(1), "copy"), host.Analyzer);
+        host.Call("Commit", 0);
+
+        Assert.Equal(new[] { host.KeyIn(1) }, host.AllKeys());
+    }
+
+    [Fact]
     public void AMirrorReplicatesNothing()
     {
         using var host = new IndexHost(CacheTopology.Replicated, context => context.IsStartedAsMirror = true);

@@ -38,6 +38,7 @@ namespace Lucene.Net.Index
         private object _operationLock = new object();
         private object _queueWriterMutex = new object();
         private object _operationLogLock = new object();
+        private Dictionary<int, List<Operation>> _loggedOperations = new Dictionary<int, List<Operation>>();
         private object _metaInfoLock = new object();
         private int _dequeueInterval = 5000;
 
@@ -521,7 +522,15 @@ namespace Lucene.Net.Index
             if (baseObj != null)
             {
                 // This has no effect when the partition is not registered as under transfer.
-                baseObj.SetStatusBit(8, 4);
+                // The logged operations are taken with the status change, so none is logged after
+                // them, and are queued in the order they were logged.
+                List<Operation> loggedOperations;
+                lock (_operationLogLock)
+                {
+                    baseObj.SetStatusBit(8, 4);
+                    _loggedOperations.Remove(bucketId, out loggedOperations);
+                }
+                loggedOperations?.ForEach(EnqueueLoggedOperation);
             }
         }
         /// <summary>
@@ -746,9 +755,8 @@ namespace Lucene.Net.Index
                 // enqueueing caller.
                 if (targetNode == null)
                     throw new Exception("No target node available to accomodate the data.");
-                // Up to 3 passes are made when the bucket is under transfer.
-                // HandleUnderStateTxfrOp as shown always returns LogOperation, so the loop ends
-                // after the first logging pass.
+                // Up to 3 passes are made when the bucket is under transfer. A bucket that stops
+                // logging before the operation is logged is waited for and tried again.
                 int maxRetry = 3;
                 while (maxRetry != 0)
                 {
@@ -787,9 +795,14 @@ namespace Lucene.Net.Index
             }
         }
 
-        private bool IsSubCoordinator(Address localAddress)
+        /// <summary>
+        /// True when the node is the active node that this mirror copies: another node of the
+        /// cluster that owns buckets.
+        /// </summary>
+        private bool IsSubCoordinator(Address node)
         {
-            return false;
+            return !node.Equals(_cacheContext.LocalAddress) && _clusterIPMap.ContainsKey(node)
+                && _cacheContext.CachingModule.DistributionMgr.GetPermanentAddress().Contains(node);
         }
 
         private void AddDocumentForReplica(object[] arguments)
@@ -802,7 +815,7 @@ namespace Lucene.Net.Index
             // the primary path, which throws.
             if (targetNode == null)
                 return;
-            // IsSubCoordinator always returns false, so this branch never writes.
+            // Only documents of the active node's buckets are written.
             if (_cacheContext.IsStartedAsMirror && IsSubCoordinator(targetNode))
             {
                 var writer = _indexWriters.GetWriter(bucketId, true);
@@ -938,7 +951,8 @@ namespace Lucene.Net.Index
             Term term = arguments[0] as Term;
             if (term != null)
             {
-                // The term deletion runs once before the loop, not once per document.
+                // The term deletion runs once before the loop, not once per document, so each
+                // document is then only added, with no term.
                 _indexWriters.DeleteDocument(arguments[0], 1);
             }
             var docCollector = (arguments[1] as IEnumerable<IEnumerable<IIndexableField>>).GetEnumerator();
@@ -950,7 +964,7 @@ namespace Lucene.Net.Index
                 if (targetNode == null)
                     throw new Exception("No target node available to accomodate the data.");
                 if (_cacheContext.IsStartedAsMirror)
-                    _indexWriters.UpdateDocument(term, doc, arguments[2] as Analyzer, GetBucketId(key));
+                    _indexWriters.UpdateDocument(null, doc, arguments[2] as Analyzer, GetBucketId(key));
                 else if (targetNode.Equals(_cacheContext.LocalAddress))
                 {
                     int bucketId;
@@ -959,10 +973,10 @@ namespace Lucene.Net.Index
                     switch (IsOperationAllowed(bucketId))
                     {
                         case StateTransferOperation.LocalOperation:
-                            _indexWriters.UpdateDocument(arguments[0] as Term, doc, arguments[2] as Analyzer, bucketId);
+                            _indexWriters.UpdateDocument(null, doc, arguments[2] as Analyzer, bucketId);
                             break;
                         case StateTransferOperation.LogOperation:
-                            HandleUnderStateTxfrOp(bucketId, new Operation() { Method = "UpdateToIndex", Arguments = arguments });
+                            HandleUnderStateTxfrOp(bucketId, new Operation() { Method = "UpdateToIndex", Arguments = new object[] { null, doc, arguments[2] } });
                             break;
                     }
                 }
@@ -1502,12 +1516,25 @@ namespace Lucene.Net.Index
 
         public void FinalizeStateTransfer()
         {
+            EnqueueOperation("FinalizeStateTransfer", 0, new object[] { });
         }
         #region [StateTransfer Under TXFR: Originating Node Handling]
 
+        /// <summary>
+        /// Logs the operation for its bucket until StopLoggingOperation hands it back to the
+        /// queue. A bucket that has stopped logging gets LocalOperation and nothing is logged.
+        /// </summary>
         private StateTransferOperation HandleUnderStateTxfrOp(int bucketId, Operation operation)
         {
-            return StateTransferOperation.LogOperation;
+            lock (_operationLogLock)
+            {
+                if (IsOperationAllowed(bucketId) != StateTransferOperation.LogOperation)
+                    return StateTransferOperation.LocalOperation;
+                if (!_loggedOperations.ContainsKey(bucketId))
+                    _loggedOperations[bucketId] = new List<Operation>();
+                _loggedOperations[bucketId].Add(operation);
+                return StateTransferOperation.LogOperation;
+            }
         }
         #endregion
 
