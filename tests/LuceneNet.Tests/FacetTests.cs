@@ -91,11 +91,10 @@ public sealed class FacetTests : IDisposable
     [Fact]
     public void ConfiguredNodesAreTheMapsNodesWithAnIpSorted()
     {
-        var second = new Address("127.0.0.1", 9700);
-        var map = new System.Collections.Hashtable() { ["b"] = IndexHost.LocalNode, ["a"] = second, ["c"] = new Address((System.Net.IPAddress)null, 9600) };
+        var map = new System.Collections.Hashtable() { ["b"] = IndexHost.LocalNode, ["a"] = IndexHost.OtherNode, ["c"] = new Address((System.Net.IPAddress)null, 9600) };
         _facets.ClusterIPMap = map;
 
-        Assert.Equal(new[] { second, IndexHost.LocalNode }, (List<Address>)_facets.InvokeMethod("GetConfiguredNodesList", 0, new object[0], null).Response);
+        Assert.Equal(new[] { IndexHost.OtherNode, IndexHost.LocalNode }, (List<Address>)_facets.InvokeMethod("GetConfiguredNodesList", 0, new object[0], null).Response);
     }
 
     [Fact]

@@ -21,6 +21,7 @@ using Xunit;
 sealed class IndexHost : IDisposable
 {
     public static readonly Address LocalNode = new Address("127.0.0.1", 9800);
+    public static readonly Address OtherNode = new Address("127.0.0.1", 9700);
 
     public readonly string Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lucenenet-tests-" + Guid.NewGuid().ToString("N"));
     public readonly Analyzer Analyzer = new EnglishAnalyzer(LuceneVersion.LUCENE_48);

@@ -58,11 +58,10 @@ public class IndexReaderTests
     [Fact]
     public void NodesAreListedSortedAndShardOrderIsThisNodesPlace()
     {
-        var other = new Address("127.0.0.1", 9700);
-        using var host = new IndexHost(setUp: context => context.CachingModule.DistributionMgr.BucketOwners[3] = other);
+        using var host = new IndexHost(setUp: context => context.CachingModule.DistributionMgr.BucketOwners[3] = IndexHost.OtherNode);
         using var reader = host.Reader();
 
-        Assert.Equal(new[] { other, IndexHost.LocalNode }, (List<Address>)reader.InvokeMethod("GetConfiguredNodesList", 0, new object[0], null).Response);
+        Assert.Equal(new[] { IndexHost.OtherNode, IndexHost.LocalNode }, (List<Address>)reader.InvokeMethod("GetConfiguredNodesList", 0, new object[0], null).Response);
         Assert.Equal(1, reader.ShardOrder);
 
         // A node that clients see under another address is listed, and found, under that one.

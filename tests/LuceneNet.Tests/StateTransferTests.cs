@@ -1,5 +1,4 @@
 using Alachisoft.NCache.Common.Enum;
-using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.LuceneCachingModule;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
@@ -75,14 +74,13 @@ public class StateTransferTests
         var moved = IndexHost.Doc(host.KeyIn(3), "moved");
         host.Call("AddDocument", 1, moved, host.Analyzer);
 
-        var otherNode = new Address("127.0.0.1", 9700);
-        host.Context.CachingModule.DistributionMgr.BucketOwners[3] = otherNode;
+        host.Context.CachingModule.DistributionMgr.BucketOwners[3] = IndexHost.OtherNode;
         host.Writer.StopLoggingOperation(3);
         host.Call("Commit", 0);
 
         Assert.Empty(host.AllKeys());
         var handed = Assert.Single(host.Context.CachingModule.ModuleOperations);
-        Assert.Equal(otherNode, handed.Key);
+        Assert.Equal(IndexHost.OtherNode, handed.Key);
         var call = (object[])handed.Value[3];
         Assert.Equal("AddDocument", call[1]);
         Assert.Same(moved, call[3]);

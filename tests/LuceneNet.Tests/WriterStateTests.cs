@@ -1,6 +1,5 @@
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Module;
-using Alachisoft.NCache.Common.Net;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
 using Lucene.Net.Store;
@@ -70,11 +69,9 @@ public class WriterStateTests
 
 public class ClusterTests
 {
-    static readonly Address OtherNode = new Address("127.0.0.1", 9700);
-
     static void OtherNodeOwnsBucketThree(Alachisoft.NCache.Extensibility.Module.CacheContext context)
     {
-        context.CachingModule.DistributionMgr.BucketOwners[3] = OtherNode;
+        context.CachingModule.DistributionMgr.BucketOwners[3] = IndexHost.OtherNode;
         context.CachingModule.DistributionMgr.PermanentLocalBucketIds.Remove(3);
     }
 
@@ -91,7 +88,7 @@ public class ClusterTests
 
         Assert.Equal(new[] { host.KeyIn(0) }, host.AllKeys());
         var handed = host.Context.CachingModule.ModuleOperations;
-        Assert.Equal(new[] { OtherNode, OtherNode }, handed.Select(call => call.Key));
+        Assert.Equal(new[] { IndexHost.OtherNode, IndexHost.OtherNode }, handed.Select(call => call.Key));
         var single = (object[])handed[0].Value[3];
         Assert.Equal(new object[] { 2, "AddDocument", "writer-1", remote, host.Analyzer, operation }, single);
         var batch = (object[])handed[1].Value[3];
@@ -107,9 +104,9 @@ public class ClusterTests
         using var host = new IndexHost(CacheTopology.Replicated, context =>
         {
             context.IsStartedAsMirror = true;
-            context.ClusterIPMap[OtherNode] = OtherNode;
+            context.ClusterIPMap[IndexHost.OtherNode] = IndexHost.OtherNode;
             foreach (int bucket in context.CachingModule.DistributionMgr.BucketOwners.Keys.ToList())
-                context.CachingModule.DistributionMgr.BucketOwners[bucket] = OtherNode;
+                context.CachingModule.DistributionMgr.BucketOwners[bucket] = IndexHost.OtherNode;
         });
 
         host.Call("AddDocument", 1, IndexHost.Doc(host.KeyIn(1), "copy"), host.Analyzer);
