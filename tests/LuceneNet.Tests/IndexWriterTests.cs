@@ -66,6 +66,23 @@ public class IndexWriterTests
     }
 
     [Fact]
+    public void ABucketThatCannotCommitFailsTheCommitAndTheOthersCommit()
+    {
+        using var host = new IndexHost();
+        host.Call("AddDocument", 1, IndexHost.Doc(host.KeyIn(0), "kept"), host.Analyzer);
+        host.Call("AddDocument", 1, IndexHost.Doc(host.KeyIn(1), "blocked"), host.Analyzer);
+        string blocked = host.BucketFolder(1);
+        if (System.IO.Directory.Exists(blocked))
+            System.IO.Directory.Delete(blocked, true);
+        System.IO.File.WriteAllText(blocked, "a file where the bucket's folder should be");
+
+        Assert.ThrowsAny<System.IO.IOException>(() => host.Call("Commit", 0));
+        Assert.Equal(1, host.DocsInBucketFolder(0));
+        System.IO.File.Delete(blocked);
+        System.IO.Directory.CreateDirectory(blocked);
+    }
+
+    [Fact]
     public void ADocumentWithoutAKeyFailsTheCall()
     {
         using var host = new IndexHost();

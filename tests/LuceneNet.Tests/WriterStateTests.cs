@@ -40,12 +40,68 @@ public class WriterStateTests
         Assert.True(response.ReplicateOperation);
         Assert.True(((MultiIndexWriter)cleared.Writer.WrappedInstance).IsDisposed);
         Assert.Throws<ObjectDisposedException>(() => cleared.Call("AddDocument", 1, IndexHost.Doc(cleared.KeyIn(0), "late"), cleared.Analyzer));
+        Assert.Throws<ObjectDisposedException>(() => cleared.Call("AddIndexes", 1, 1, cleared.IndexDirectory));
 
         using var disposed = new IndexHost();
         disposed.Context.CachingModule.RegisterServerObject(disposed.Writer);
         disposed.Call("DisposeWriter", 1, "writer-1");
         Assert.True(disposed.Writer.Disposed);
         Assert.True(((MultiIndexWriter)disposed.Writer.WrappedInstance).IsDisposed);
+    }
+
+    /// <summary>Runs an action when a writer releases its write lock, as it does last when it is disposed.</summary>
+    class ReleaseHookLockFactory : LockFactory
+    {
+        public Action OnRelease;
+
+        public override Lock MakeLock(string lockName) => new HookLock(this);
+
+        public override void ClearLock(string lockName)
+        {
+        }
+
+        class HookLock : Lock
+        {
+            private readonly ReleaseHookLockFactory _factory;
+
+            public HookLock(ReleaseHookLockFactory factory)
+            {
+                _factory = factory;
+            }
+
+            public override bool Obtain() => true;
+
+            public override bool IsLocked() => false;
+
+            protected override void Dispose(bool disposing)
+            {
+                _factory.OnRelease?.Invoke();
+            }
+        }
+    }
+
+    [Fact]
+    public void DisposingTheWritersWhileAnotherCallerOpensOneLeavesNoneOpen()
+    {
+        using var host = new IndexHost();
+        var factory = new ReleaseHookLockFactory();
+        var directory = new SurrogateNCacheDirectory("directory-2", host.Root, "opening", "client-1", NoLockFactory.GetNoLockFactory(), host.Context, null);
+        directory.SetLockFactory(factory);
+        host.Writer.ReInitialize("writer-2", directory, new IndexWriterConfig(LuceneVersion.LUCENE_48, host.Analyzer), host.Context, null);
+        var writers = (MultiIndexWriter)host.Writer.WrappedInstance;
+        writers.InitializeAfterStateTransfer();
+        var first = writers.GetWriter(0, true);
+        System.Threading.Tasks.Task<IndexWriter> opening = null;
+        factory.OnRelease = () =>
+        {
+            opening ??= System.Threading.Tasks.Task.Run(() => writers.GetWriter(1, true));
+            opening.Wait(500);
+        };
+
+        host.Writer.DisposeWriter();
+
+        Assert.True(first.IsClosed);
+        Assert.Null(opening.Result);
     }
 
     [Fact]

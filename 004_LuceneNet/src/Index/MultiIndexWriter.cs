@@ -61,12 +61,13 @@ namespace Lucene.Net.Index
         }
 
         /// <summary>
-        /// Returns as soon as either bit is set. Every public operation therefore calls
-        /// CheckIfDiposed first, so a disposed instance is not reached by waiting.
+        /// Returns as soon as either bit is set, and throws when the wait ended on DISPOSED, so an
+        /// operation does not go on against a disposed instance.
         /// </summary>
         void WaitForInitialization()
         {
             _statusLatch.WaitForAny(Status.INITIALIZED | Status.DISPOSED);
+            CheckIfDiposed();
         }
 
         public bool IsDisposed { get { return _statusLatch.IsAnyBitsSet(Status.DISPOSED); } }
@@ -172,8 +173,8 @@ namespace Lucene.Net.Index
                     }
                 }
                 // A registered null entry also counts as missing. Add would then throw on the
-                // duplicate key, so null is never stored here.
-                if (needToCreate && indexWriter == null)
+                // duplicate key, so null is never stored here. Once disposed, nothing is created.
+                if (needToCreate && indexWriter == null && !IsDisposed)
                 {
                     directory = _directory.GetAndCreateDirectory(bucketId);
                     if (directory != null)
@@ -234,9 +235,9 @@ namespace Lucene.Net.Index
         }
 
         /// <summary>
-        /// Commits buckets in parallel, and only those with uncommitted changes. Per-bucket
-        /// failures are swallowed, so one bad bucket does not stop the others. The counter latch
-        /// bit and the commit count are updated even if the loop throws.
+        /// Commits buckets in parallel, and only those with uncommitted changes. A bucket's failure
+        /// does not stop the others; it is thrown once the loop ends. The counter latch bit and
+        /// the commit count are updated even if the loop throws.
         /// </summary>
         internal void Commit()
         {
@@ -244,7 +245,7 @@ namespace Lucene.Net.Index
             this.WaitForInitialization();
 
             int k = this.LocalBucketIds.Count;
-            
+            Exception failure = null;
             {
                 try
                 {
@@ -273,8 +274,11 @@ namespace Lucene.Net.Index
                       }
                       catch (Exception ex)
                       {
+                          failure = ex;
                       }
                   });
+                 if (failure != null)
+                     throw failure;
 
                 }
                 finally
@@ -550,8 +554,8 @@ namespace Lucene.Net.Index
         }
 
         /// <summary>
-        /// Same parallel, error-swallowing pattern as Commit. A bucket whose writer is missing or
-        /// unavailable is skipped without flushing.
+        /// Same parallel pattern as Commit: a bucket's failure is thrown once the loop ends. A
+        /// bucket whose writer is missing or unavailable is skipped without flushing.
         /// </summary>
         internal void Flush(bool triggerMerge, bool applyAllDeletes)
         {
@@ -559,7 +563,7 @@ namespace Lucene.Net.Index
             this.WaitForInitialization();
 
             int k = this.LocalBucketIds.Count;
-           
+            Exception failure = null;
             Parallel.For(0, k, delegate (int i)
             {
                 try
@@ -582,8 +586,11 @@ namespace Lucene.Net.Index
                 }
                 catch (Exception ex)
                 {
+                    failure = ex;
                 }
             });
+            if (failure != null)
+                throw failure;
         }
 
         internal long RamSizeInBytes()
@@ -1080,8 +1087,7 @@ namespace Lucene.Net.Index
         }
 
         /// <summary>
-        /// Any exception, including ObjectDisposedException, is swallowed, so callers cannot tell
-        /// whether the indexes were added.
+        /// Any exception, including ObjectDisposedException, reaches the caller.
         /// </summary>
         internal void AddIndexes(Lucene.Net.Store.Directory[] directories, int bucketId)
         {
@@ -1098,7 +1104,7 @@ namespace Lucene.Net.Index
             }
             catch(Exception ex)
             {
-
+                throw;
             }
         }
 
@@ -1150,17 +1156,16 @@ namespace Lucene.Net.Index
 
         /// <summary>
         /// DISPOSED is set first, so waiters wake and new calls throw before the writers close. The
-        /// enumeration runs outside the lock and can race with GetWriter adding a writer.
+        /// writers are closed under the lock, so GetWriter cannot add one during the enumeration.
         /// </summary>
         internal void Dispose()
         {
             this._statusLatch.SetStatusBit(Status.DISPOSED, Status.INITIALIZING | Status.INITIALIZED);
-            foreach (var item in IndexWriters)
-            {
-                item.Value?.Dispose();
-            }
-
             lock (_lockObject) {
+                foreach (var item in IndexWriters)
+                {
+                    item.Value?.Dispose();
+                }
 
                 var writers = IndexWriters;
                 writers?.Clear();
