@@ -37,7 +37,7 @@ namespace Alachisoft.NCache.Extensibility.Module
         public CachingModule CachingModule { get; private set; }
         public Hashtable ClusterIPMap { get; } = new Hashtable();
         public Address LocalAddress { get; set; }
-        public ClusterInfo ClusterInfo { get; } = new ClusterInfo();
+        public ClusterInfo ClusterInfo { get; set; } = new ClusterInfo();
         public ModulePerfStats ModulePerfStatsColl { get; } = new ModulePerfStats();
         public CacheLog NCacheLog { get; } = new CacheLog();
     }

@@ -61,6 +61,7 @@ public class IndexReaderTests
         using var host = new IndexHost(setUp: context => context.CachingModule.DistributionMgr.BucketOwners[3] = IndexHost.OtherNode);
         using var reader = host.Reader();
 
+        Assert.Equal(1, reader.ShardOrder);
         Assert.Equal(new[] { IndexHost.OtherNode, IndexHost.LocalNode }, (List<Address>)reader.InvokeMethod("GetConfiguredNodesList", 0, new object[0], null).Response);
         Assert.Equal(1, reader.ShardOrder);
 
@@ -69,6 +70,11 @@ public class IndexReaderTests
         host.Context.ClusterInfo.Renderers[IndexHost.LocalNode] = rendered;
         Assert.Equal(new[] { "127.0.0.0:9800", "127.0.0.1:9700" }, reader.IndexList.Select(address => address.ToString()));
         Assert.Equal(0, reader.ShardOrder);
+
+        // A cache without cluster information lists every node under its own address.
+        host.Context.ClusterInfo = null;
+        Assert.Equal(new[] { IndexHost.OtherNode, IndexHost.LocalNode }, reader.IndexList);
+        Assert.Equal(1, reader.ShardOrder);
     }
 
     [Fact]

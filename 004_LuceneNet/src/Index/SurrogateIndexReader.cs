@@ -133,14 +133,14 @@ namespace Lucene.Net.Index
 
         /// <summary>
         /// Returns the zero-based position of this node in _indexList as it was last built by
-        /// GetRenderedIPList, or -1 when this node is not found. For example, with sorted nodes [A,
-        /// B, C] and this node being B, the result is 1.
+        /// GetRenderedIPList (built now when it never was), or -1 when this node is not found. For
+        /// example, with sorted nodes [A, B, C] and this node being B, the result is 1.
         /// </summary>
         internal int GetSortedShardOrder()
         {
             int returnIndex = -1;
 
-            foreach(var nclocalNode in _indexList)
+            foreach(var nclocalNode in _indexList ?? GetRenderedIPList())
             {
                 if (nclocalNode.IpAddress != null)
                 {
@@ -156,7 +156,7 @@ namespace Lucene.Net.Index
                         // Because _indexList may hold renderer IPs, this node may be listed under
                         // its mapped address. So when the direct comparison fails, it is compared
                         // again under the renderer IP for _localIP.
-                        if (_cacheContext.ClusterInfo.Renderers != null && _cacheContext.ClusterInfo.Renderers.Contains(_localIP) && ((Address)_cacheContext.ClusterInfo.Renderers[_localIP]).IpAddress != null)
+                        if (_cacheContext.ClusterInfo?.Renderers != null && _cacheContext.ClusterInfo.Renderers.Contains(_localIP) && ((Address)_cacheContext.ClusterInfo.Renderers[_localIP]).IpAddress != null)
                         {
                             // A clone is used so that _localIP keeps the internal address for
                             // later comparisons.
@@ -312,13 +312,15 @@ namespace Lucene.Net.Index
                     surrogateResponse.Success = true;
                     break;
 
-                // The reference-count calls set no response fields.
+                // IncRef and DecRef set no response fields; TryIncRef answers whether the reference
+                // was taken.
                 case "IncRef":
                     _indexReader.IncRef();
                     break;
 
                 case "TryIncRef":
-                    _indexReader.TryIncRef();
+                    surrogateResponse.Response = _indexReader.TryIncRef();
+                    surrogateResponse.Success = true;
                     break;
 
                 case "DecRef":
