@@ -43,6 +43,20 @@ public class StateTransferTests
         Assert.DoesNotContain(host.IndexDirectory.GetAllDirectories(), directory => ((FSDirectory)directory).Directory.Name == "docs-3");
     }
 
+    [Fact]
+    public void AfterAStateTransferABatchOpensTheWritersOfItsBuckets()
+    {
+        using var host = new IndexHost();
+        var directory = new SurrogateNCacheDirectory("directory-2", host.Root, "received", "client-1", NoLockFactory.GetNoLockFactory(), host.Context, null);
+        host.Writer.ReInitialize("writer-2", directory, new IndexWriterConfig(Lucene.Net.Util.LuceneVersion.LUCENE_48, host.Analyzer), host.Context, null);
+        ((MultiIndexWriter)host.Writer.WrappedInstance).InitializeAfterStateTransfer();
+
+        host.Call("AddDocuments", 1, new List<Document> { IndexHost.Doc(host.KeyIn(0), "zero"), IndexHost.Doc(host.KeyIn(1), "one") }, host.Analyzer);
+        host.Call("Commit", 0);
+
+        Assert.Equal(new[] { 1, 1 }, new[] { 0, 1 }.Select(bucket => host.DocsInBucketFolder(bucket, "received")));
+    }
+
     static IndexHost HostLoggingBucket(int bucket)
     {
         var host = new IndexHost(CacheTopology.Partitioned);

@@ -155,6 +155,24 @@ public class ClusterTests
     }
 
     [Fact]
+    public void AnUpdatedDocumentOfAnotherNodesBucketIsHandedToThatNode()
+    {
+        using var host = new IndexHost(CacheTopology.Partitioned, OtherNodeOwnsBucketThree);
+        var single = IndexHost.Doc(host.KeyIn(3), "single");
+        var inBatch = IndexHost.Doc(host.KeyIn(3, 1), "batch");
+
+        host.Call("UpdateDocument", 2, new Term(ModuleUtil.DocumentKey, host.KeyIn(3)), new List<Document> { single }, host.Analyzer);
+        host.Call("UpdateDocuments", 2, new Term("body", "batch"), new List<Document> { inBatch, IndexHost.Doc(host.KeyIn(0), "batch") }, host.Analyzer);
+        host.Call("Commit", 0);
+
+        Assert.Equal(new[] { host.KeyIn(0) }, host.AllKeys());
+        var handed = host.Context.CachingModule.ModuleOperations;
+        Assert.Equal(new[] { IndexHost.OtherNode, IndexHost.OtherNode }, handed.Select(call => call.Key));
+        Assert.Equal(new object[] { 2, "AddDocument", "writer-1", single, host.Analyzer, null }, (object[])handed[0].Value[3]);
+        Assert.Equal(new object[] { 2, "AddDocument", "writer-1", inBatch, host.Analyzer, null }, (object[])handed[1].Value[3]);
+    }
+
+    [Fact]
     public void AMirrorWritesTheDocumentsOfTheActiveNode()
     {
         using var host = new IndexHost(CacheTopology.Replicated, context =>

@@ -857,6 +857,12 @@ namespace Lucene.Net.Index
                             break;
                     }
                 }
+                else
+                {
+                    // A document of another node's bucket is handed to that node, as AddDocument
+                    // hands it.
+                    Clustered_Call((Address)targetNode, 2, "AddDocument", new object[] { doc, arguments[2] });
+                }
             }
         }
 
@@ -929,8 +935,10 @@ namespace Lucene.Net.Index
                 switch (txfrOp)
                 {
                     case StateTransferOperation.LocalOperation:
-                        // With no existing writer for the partition, the document is skipped,
-                        // because GetOperationMetaInfo does not ask for one to be created.
+                        // GetOperationMetaInfo does not ask for a writer to be created, so a
+                        // partition with none yet gets one here, as a single AddDocument does.
+                        if (indexWriter == null)
+                            indexWriter = _indexWriters.GetWriter(bucketId, true);
                         if (indexWriter != null)
                             _indexWriters.AddDocument(doc, analyzer, indexWriter);
                         break;
@@ -980,6 +988,8 @@ namespace Lucene.Net.Index
                             break;
                     }
                 }
+                else
+                    Clustered_Call(targetNode, 2, "AddDocument", new object[] { doc, arguments[2] });
 
             }
         }
@@ -1406,11 +1416,12 @@ namespace Lucene.Net.Index
             };
 
             // In sync mode the operation runs on the calling thread and never enters the queue. It
-            // therefore does not wait behind pending queued work and does not take the
-            // reinitializeWriter lock.
+            // does not wait behind pending queued work, but takes the reinitializeWriter lock, so
+            // it never runs at the same time as a queued operation.
             if (this.ExecuteSync)
             {
-                ExecuteOperation(operation);
+                lock (reinitializeWriter)
+                    ExecuteOperation(operation);
                 return;
             }
 
@@ -1472,12 +1483,8 @@ namespace Lucene.Net.Index
                 }
                 catch (ThreadInterruptedException)
                 {
-                    /* Very Very necessity 
-                      Thread.CurrentThread.Abort() calls 
-                      it next time in monitors if it is 
-                      aborted so skip it this time if wont 
-                      cause an infinite loop of this thread 
-                      again and again.*/
+                    // The caller learns that its wait was cut short; the operation may still run.
+                    throw;
                 }
             }
         }
@@ -1494,11 +1501,15 @@ namespace Lucene.Net.Index
 
         public void Dispose()
         {
-            // The dequeue thread is stopped first, so no queued operation touches the writers
-            // disposed below.
-            _dequeueThread.Interrupt();
-            _cacheContext.ModulePerfStatsColl.IncrementWriterQueueCount(0);
-            _indexWriters.Dispose();
+            // The dequeue thread holds this lock while it runs an operation, so a running operation
+            // ends before the thread is stopped and the writers are disposed, and it cannot take
+            // the interrupt that stops the thread.
+            lock (reinitializeWriter)
+            {
+                _dequeueThread.Interrupt();
+                _cacheContext.ModulePerfStatsColl.IncrementWriterQueueCount(0);
+                _indexWriters.Dispose();
+            }
             if (_instancesOpened != null)
             {
                 foreach (var kv in _instancesOpened)
