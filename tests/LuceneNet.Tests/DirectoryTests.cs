@@ -71,7 +71,7 @@ public class DirectoryTests
     public void DisposeDirectoryRemovesTheNamedServerObject()
     {
         using var host = new IndexHost();
-        var other = new SurrogateNCacheDirectory("directory-2", host.Root, "other", "client-1", NoLockFactory.GetNoLockFactory(), host.Context, null);
+        var other = host.OtherDirectory("other");
         host.Context.CachingModule.RegisterServerObject(other);
 
         Assert.True(host.IndexDirectory.InvokeMethod("DisposeDirectory", 0, new object[] { "directory-2" }, null).Success);

@@ -48,6 +48,18 @@ sealed class IndexHost : IDisposable
         return document;
     }
 
+    /// <summary>A second directory of the same cache, under the same root.</summary>
+    public SurrogateNCacheDirectory OtherDirectory(string indexName)
+    {
+        return new SurrogateNCacheDirectory("directory-2", Root, indexName, "client-1", NoLockFactory.GetNoLockFactory(), Context, null);
+    }
+
+    /// <summary>Moves the writer to the directory as "writer-2"; returns the writer's previous uid.</summary>
+    public string ReInitializeWriter(SurrogateNCacheDirectory directory)
+    {
+        return Writer.ReInitialize("writer-2", directory, new IndexWriterConfig(LuceneVersion.LUCENE_48, Analyzer), Context, null);
+    }
+
     /// <summary>A key whose bucket is the given one.</summary>
     public string KeyIn(int bucket, int skip = 0)
     {

@@ -47,8 +47,7 @@ public class StateTransferTests
     public void AfterAStateTransferABatchOpensTheWritersOfItsBuckets()
     {
         using var host = new IndexHost();
-        var directory = new SurrogateNCacheDirectory("directory-2", host.Root, "received", "client-1", NoLockFactory.GetNoLockFactory(), host.Context, null);
-        host.Writer.ReInitialize("writer-2", directory, new IndexWriterConfig(Lucene.Net.Util.LuceneVersion.LUCENE_48, host.Analyzer), host.Context, null);
+        host.ReInitializeWriter(host.OtherDirectory("received"));
         ((MultiIndexWriter)host.Writer.WrappedInstance).InitializeAfterStateTransfer();
 
         host.Call("AddDocuments", 1, new List<Document> { IndexHost.Doc(host.KeyIn(0), "zero"), IndexHost.Doc(host.KeyIn(1), "one") }, host.Analyzer);

@@ -3,7 +3,6 @@ using Alachisoft.NCache.Common.Module;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
 using Lucene.Net.Store;
-using Lucene.Net.Util;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -85,9 +84,9 @@ public class WriterStateTests
     {
         using var host = new IndexHost();
         var factory = new ReleaseHookLockFactory();
-        var directory = new SurrogateNCacheDirectory("directory-2", host.Root, "opening", "client-1", NoLockFactory.GetNoLockFactory(), host.Context, null);
+        var directory = host.OtherDirectory("opening");
         directory.SetLockFactory(factory);
-        host.Writer.ReInitialize("writer-2", directory, new IndexWriterConfig(LuceneVersion.LUCENE_48, host.Analyzer), host.Context, null);
+        host.ReInitializeWriter(directory);
         var writers = (MultiIndexWriter)host.Writer.WrappedInstance;
         writers.InitializeAfterStateTransfer();
         var first = writers.GetWriter(0, true);
@@ -108,9 +107,9 @@ public class WriterStateTests
     public void ReInitializeMovesTheWriterToANewDirectory()
     {
         using var host = new IndexHost();
-        var directory = new SurrogateNCacheDirectory("directory-2", host.Root, "moved", "client-1", NoLockFactory.GetNoLockFactory(), host.Context, null);
+        var directory = host.OtherDirectory("moved");
 
-        string previous = host.Writer.ReInitialize("writer-2", directory, new IndexWriterConfig(LuceneVersion.LUCENE_48, host.Analyzer), host.Context, null);
+        string previous = host.ReInitializeWriter(directory);
         host.Writer.InitializeAsync();
         host.Call("AddDocument", 1, IndexHost.Doc(host.KeyIn(2), "moved"), host.Analyzer);
         host.Call("Commit", 0);
