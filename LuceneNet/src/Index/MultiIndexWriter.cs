@@ -23,8 +23,7 @@ namespace Lucene.Net.Index
     public class MultiIndexWriter
     {
         /// <summary>
-        /// Keyed by bucket id. Every read or write of this map happens under _lockObject, except
-        /// the enumeration in Dispose.
+        /// Keyed by bucket id. Every read or write of this map happens under _lockObject.
         /// </summary>
         IDictionary<int, IndexWriter> IndexWriters;
         string _indexName;
@@ -35,7 +34,7 @@ namespace Lucene.Net.Index
         /// <summary>
         /// Holds Status bits. Waiters block on this latch until INITIALIZED or DISPOSED is set.
         /// </summary>
-        private Latch _statusLatch = new Alachisoft.NCache.Common.Threading.Latch(Status.UNINITIALIZED);
+        private Latch _statusLatch = new Latch(Status.UNINITIALIZED);
 
         public MultiIndexWriter(SurrogateNCacheDirectory directory, IndexWriterConfig conf)
         {
@@ -55,7 +54,7 @@ namespace Lucene.Net.Index
             get { return _directory.PermanentLocalBucketIds; }
         }
 
-        internal IList<int> PermenantLocalBucketIds
+        internal IList<int> PermanentLocalBucketIds
         {
             get { return _directory.PermanentLocalBucketIds; }
         }
@@ -67,12 +66,12 @@ namespace Lucene.Net.Index
         void WaitForInitialization()
         {
             _statusLatch.WaitForAny(Status.INITIALIZED | Status.DISPOSED);
-            CheckIfDiposed();
+            CheckIfDisposed();
         }
 
         public bool IsDisposed { get { return _statusLatch.IsAnyBitsSet(Status.DISPOSED); } }
 
-        void CheckIfDiposed()
+        void CheckIfDisposed()
         {
             if (this.IsDisposed)
             {
@@ -147,7 +146,7 @@ namespace Lucene.Net.Index
         }
 
         /// <summary>
-        /// Returns null when the bucket's directory latch lacks bit 1, even though a writer exists.
+        /// Returns null when the bucket's directory is not Functional, even though a writer exists.
         /// Callers treat null as "skip this bucket". A new writer is created only when needToCreate
         /// is true and no writer was registered. Its config is built from the shared match version
         /// and analyzer, not a copy of _conf.
@@ -164,9 +163,9 @@ namespace Lucene.Net.Index
                     Lucene.Net.Store.Directory dir = (indexWriter != null) ? indexWriter.Directory : null;
                     if (dir != null)
                     {
-                        // Bit 1 of the directory latch must be set for the writer to be handed
+                        // The directory's Functional bit must be set for the writer to be handed
                         // out. Otherwise the call returns early, before any creation is tried.
-                        if (!dir.StatusLatch.IsAnyBitsSet(1))
+                        if (!dir.StatusLatch.IsAnyBitsSet(DirectoryStatus.Functional))
                         {
                             return null;
                         }
@@ -209,7 +208,7 @@ namespace Lucene.Net.Index
         /// </summary>
         internal bool TryDeleteDocument(IndexReader indexReader, int docId)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -241,7 +240,7 @@ namespace Lucene.Net.Index
         /// </summary>
         internal void Commit()
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
             this.WaitForInitialization();
 
             int k = this.LocalBucketIds.Count;
@@ -266,7 +265,7 @@ namespace Lucene.Net.Index
                               catch (ArgumentOutOfRangeException)
                               {
                               }
-                              if (writer != null && writer != null && writer.HasUncommittedChanges())
+                              if (writer != null && writer.HasUncommittedChanges())
                               {
                                   writer.Commit();
                               }
@@ -293,7 +292,7 @@ namespace Lucene.Net.Index
 
         internal void UpdateNumericDocValue(Term term, string field, long value)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
             _directory.CacheContext.ModulePerfStatsColl.MsecPerUpdateBeginSample();
@@ -312,7 +311,7 @@ namespace Lucene.Net.Index
 
         internal void UpdateBinaryDocValue(Term term, string field, BytesRef bytesRef)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
             _directory.CacheContext.ModulePerfStatsColl.MsecPerUpdateBeginSample();
@@ -334,7 +333,7 @@ namespace Lucene.Net.Index
         /// </summary>
         internal void ForceMerge(int num, bool doWait)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -385,8 +384,7 @@ namespace Lucene.Net.Index
 
                         try
                         {
-                            int bucketId = bucket;
-                            GetWriter(bucketId, true);
+                            GetWriter(bucket, true);
                         }
                         catch (Exception ex)
                         {
@@ -437,7 +435,7 @@ namespace Lucene.Net.Index
 
         internal void ForceMergeDeletes(bool doWait)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
             
@@ -453,7 +451,7 @@ namespace Lucene.Net.Index
 
         internal void MaybeMerge()
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -473,7 +471,7 @@ namespace Lucene.Net.Index
         /// </summary>
         internal void Rollback()
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -490,7 +488,7 @@ namespace Lucene.Net.Index
 
         internal void DeleteAll()
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -508,7 +506,7 @@ namespace Lucene.Net.Index
 
         internal void WaitForMerges()
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -524,7 +522,7 @@ namespace Lucene.Net.Index
 
         internal void PrepareCommit()
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -540,7 +538,7 @@ namespace Lucene.Net.Index
 
         internal void SetCommitData(IDictionary<string, string> commitUserData)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
             this.WaitForInitialization();
 
             for (int i = 0; i < this.LocalBucketIds.Count; i++)
@@ -559,7 +557,7 @@ namespace Lucene.Net.Index
         /// </summary>
         internal void Flush(bool triggerMerge, bool applyAllDeletes)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
             this.WaitForInitialization();
 
             int k = this.LocalBucketIds.Count;
@@ -595,7 +593,7 @@ namespace Lucene.Net.Index
 
         internal long RamSizeInBytes()
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -613,7 +611,7 @@ namespace Lucene.Net.Index
 
         internal void Merge(MergePolicy.OneMerge oneMerge)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -631,7 +629,7 @@ namespace Lucene.Net.Index
 
         internal void DeleteUnusedFiles()
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
             _directory.CacheContext.ModulePerfStatsColl.MsecPerDeleteBeginSample();
@@ -671,7 +669,7 @@ namespace Lucene.Net.Index
 
         internal void MergeFinish(MergePolicy.OneMerge oneMerge)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -692,7 +690,7 @@ namespace Lucene.Net.Index
         /// </summary>
         public void DeleteDocument(object arg, int overload)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
             _directory.CacheContext.ModulePerfStatsColl.MsecPerDeleteBeginSample();
@@ -740,7 +738,7 @@ namespace Lucene.Net.Index
         /// </summary>
         internal IndexReader GetReader()
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -773,12 +771,11 @@ namespace Lucene.Net.Index
                     {
                         lock (_lockObject)
                         {
-                            IndexReader reader = null;
-                                reader =   writer.GetReader(true);
-                                if (reader != null)
-                                {
-                                    readers.Add(reader);
-                                }
+                            IndexReader reader = writer.GetReader(true);
+                            if (reader != null)
+                            {
+                                readers.Add(reader);
+                            }
                         }
                     }
 
@@ -792,14 +789,12 @@ namespace Lucene.Net.Index
             });
 
 
-            var readersArray = readers.Where(x => x != null).ToArray(); ;
-            var directoryReadersArray = readersArray.ToArray();
-            return new MultiReader(directoryReadersArray);
+            return new MultiReader(readers.Where(x => x != null).ToArray());
         }
 
         internal int NumDeletedDocs(SegmentCommitInfo segmentCommitInfo)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -817,7 +812,7 @@ namespace Lucene.Net.Index
 
         internal bool HasDeletions()
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -839,22 +834,21 @@ namespace Lucene.Net.Index
         /// </summary>
         internal MergePolicy.OneMerge NextMerge()
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
-            MergePolicy.OneMerge onMerge = null;
             if (this.LocalBucketIds.Count > 0)
             {
                 IndexWriter w = this.GetWriter(this.LocalBucketIds[0]);
                 return w?.GetNextMerge();
             }
-            return onMerge;
+            return null;
         }
 
         internal bool HasPendingMerges()
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -872,7 +866,7 @@ namespace Lucene.Net.Index
 
         internal bool HasUncommittedChanges()
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -890,7 +884,7 @@ namespace Lucene.Net.Index
 
         internal int NumRamDocs()
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
             int totalNumRAMDocuments = 0;
@@ -911,7 +905,7 @@ namespace Lucene.Net.Index
         /// </summary>
         internal SurrogateResponse SetProperty(string property, object value)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -939,7 +933,7 @@ namespace Lucene.Net.Index
         /// </summary>
         internal SurrogateResponse GetProperty(string property)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
             SurrogateResponse result = new SurrogateResponse();
@@ -1002,7 +996,7 @@ namespace Lucene.Net.Index
 
         internal void DeleteDocuments(Term[] terms)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
@@ -1022,7 +1016,7 @@ namespace Lucene.Net.Index
 
         internal void DeleteDocuments(Term term)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
             _directory.CacheContext.ModulePerfStatsColl.MsecPerDeleteBeginSample();
@@ -1044,7 +1038,7 @@ namespace Lucene.Net.Index
         /// </summary>
         internal void AddDocument(IEnumerable<IIndexableField> doc, Analyzer analyzer, IndexWriter writer)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
             _directory.CacheContext.ModulePerfStatsColl.MsecPerWriteBeginSample();
@@ -1060,7 +1054,7 @@ namespace Lucene.Net.Index
 
         internal void AddDocument(IEnumerable<IIndexableField> doc, int bucketId)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
             IndexWriter writer = GetWriter(bucketId, true);
@@ -1072,7 +1066,7 @@ namespace Lucene.Net.Index
 
         internal void UpdateDocument(Term term, IEnumerable<IIndexableField> doc, Analyzer analyzer, int bucketId)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
             _directory.CacheContext.ModulePerfStatsColl.MsecPerUpdateBeginSample();
@@ -1091,26 +1085,19 @@ namespace Lucene.Net.Index
         /// </summary>
         internal void AddIndexes(Lucene.Net.Store.Directory[] directories, int bucketId)
         {
-            try
-            {
-                this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
-                this.WaitForInitialization();
-                IndexWriter w = this.GetWriter(bucketId, true);
-                if (w != null)
-                {
-                    w.AddIndexes(directories);
-                }
-            }
-            catch(Exception ex)
+            this.WaitForInitialization();
+            IndexWriter w = this.GetWriter(bucketId, true);
+            if (w != null)
             {
-                throw;
+                w.AddIndexes(directories);
             }
         }
 
         internal void AddIndexes(Lucene.Net.Index.IndexReader[] indexReaders, int bucketId)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
             IndexWriter w = this.GetWriter(bucketId, true);
@@ -1126,7 +1113,7 @@ namespace Lucene.Net.Index
         /// </summary>
         public string HandleSegString(object argument, int overload)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
  
@@ -1161,21 +1148,20 @@ namespace Lucene.Net.Index
         internal void Dispose()
         {
             this._statusLatch.SetStatusBit(Status.DISPOSED, Status.INITIALIZING | Status.INITIALIZED);
-            lock (_lockObject) {
+            lock (_lockObject)
+            {
                 foreach (var item in IndexWriters)
                 {
                     item.Value?.Dispose();
                 }
 
-                var writers = IndexWriters;
-                writers?.Clear();
-
+                IndexWriters?.Clear();
             }
-            }
+        }
 
-        internal DirectoryReader GeDirectoryreaderAgainstBucketId(int bucketId)
+        internal DirectoryReader GetDirectoryReaderAgainstBucketId(int bucketId)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
             this.WaitForInitialization();
 
             IndexWriter w = this.GetWriter(bucketId, true);
@@ -1190,9 +1176,9 @@ namespace Lucene.Net.Index
         /// Same as GetReader but sequential. arg is passed through to each writer's GetReader.
         /// Buckets under state transfer are skipped.
         /// </summary>
-        internal IndexReader GeDirectoryreader(bool arg)
+        internal IndexReader GetDirectoryReader(bool arg)
         {
-            this.CheckIfDiposed();
+            this.CheckIfDisposed();
 
             this.WaitForInitialization();
 
