@@ -104,7 +104,7 @@ namespace Lucene.Net.Index
         {
             _cacheContext = cacheContext;
             _directory = d;
-            _indexName = (d as SurrogateNCacheDirectory).IndexName;
+            _indexName = d.IndexName;
             _indexWriters = new MultiIndexWriter(d, conf);
 
             _operationsQueue = new Alachisoft.NCache.Common.DataStructures.Queue();
@@ -358,12 +358,12 @@ namespace Lucene.Net.Index
                         // The facet processor turns the argument into a Document for indexing. The
                         // original first argument is put back afterwards so the Operation keeps
                         // what the caller sent.
-                        object oldSecondParam = arguments[0];
+                        object oldFirstParam = arguments[0];
                         Document document = ExtensibleCommandManager.Instance.Get(ExtensibleCommand.Facet).ProcessOperation<Document>(operation);
                         arguments[0] = document;
                         AddDocument(arguments, IsReplicationOperation);
 
-                        arguments[0] = oldSecondParam;
+                        arguments[0] = oldFirstParam;
                         writePerfExecuted = true;
                         break;
                     // The same swap-and-restore is used as for a single taxonomy document, here
@@ -599,9 +599,9 @@ namespace Lucene.Net.Index
                     response.Response = hasDeletes;
                     break;
                 case "NextMerge":
-                    MergePolicy.OneMerge temp = _indexWriters.NextMerge();
+                    MergePolicy.OneMerge nextMerge = _indexWriters.NextMerge();
                     response.Success = true;
-                    response.Response = temp;
+                    response.Response = nextMerge;
                     break;
                 case "HasPendingMerges":
                     bool pending = _indexWriters.HasPendingMerges();
@@ -618,9 +618,9 @@ namespace Lucene.Net.Index
                     response.Success = true;
                     break;
                 case "NumRamDocs":
-                    int result1 = _indexWriters.NumRamDocs();
+                    int numRamDocs = _indexWriters.NumRamDocs();
                     response.Success = true;
-                    response.Response = result1;
+                    response.Response = numRamDocs;
                     break;
 
                 case "DeleteAll":
@@ -659,14 +659,14 @@ namespace Lucene.Net.Index
             return response;
         }
 
-        internal DirectoryReader GeDirectoryreaderAgainstBucketId(int bucketId)
+        internal DirectoryReader GetDirectoryReaderAgainstBucketId(int bucketId)
         {
-            return _indexWriters.GeDirectoryreaderAgainstBucketId(bucketId);
+            return _indexWriters.GetDirectoryReaderAgainstBucketId(bucketId);
         }
 
         public IndexReader GetDirectoryReader(bool value)
         {
-            return _indexWriters.GeDirectoryreader(value);
+            return _indexWriters.GetDirectoryReader(value);
         }
 
 
@@ -840,7 +840,7 @@ namespace Lucene.Net.Index
             }
             else
             {
-                object targetNode = _cacheContext.CachingModule.GetTargetNode(key);
+                Address targetNode = _cacheContext.CachingModule.GetTargetNode(key);
                 if (targetNode == null)
                     throw new Exception("No target node available to accomodate the data.");
 
@@ -861,7 +861,7 @@ namespace Lucene.Net.Index
                 {
                     // A document of another node's bucket is handed to that node, as AddDocument
                     // hands it.
-                    Clustered_Call((Address)targetNode, 2, "AddDocument", new object[] { doc, arguments[2] });
+                    Clustered_Call(targetNode, 2, "AddDocument", new object[] { doc, arguments[2] });
                 }
             }
         }
@@ -1065,9 +1065,9 @@ namespace Lucene.Net.Index
             for (int i = 1; i < size + 1; i++)
             {
                 SurrogateNCacheDirectory tempDirectory = arguments[i] as SurrogateNCacheDirectory;
-                DirectoryManager temDirMgnr = tempDirectory.WrappedInstance as DirectoryManager;
-                allbucketIds.UnionWith(temDirMgnr.PermanentLocalBucketIds);
-                multiDir.Add(temDirMgnr);
+                DirectoryManager directoryManager = tempDirectory.WrappedInstance as DirectoryManager;
+                allbucketIds.UnionWith(directoryManager.PermanentLocalBucketIds);
+                multiDir.Add(directoryManager);
             }
             //allbucketids now contains all the bucket ids found in all the directories. we need to iterate on bucketids then get alldirectories for that specif bucket from all existing directory manangers
             foreach (int bktId in allbucketIds)
@@ -1227,7 +1227,6 @@ namespace Lucene.Net.Index
                     {
                         docs = ExtensibleCommandManager.Instance.Get(ExtensibleCommand.Spatial).ProcessOperation<IEnumerable<IEnumerable<IIndexableField>>>(new Operation() { Method = method, Arguments = arguments });
                         EnqueueOperation("WriteDocsToIndex", overload, new object[] { docs, GetAnalyzerFromArgument(arguments) });
-                        break;
                     }
                     break;
                 case 2:
@@ -1235,7 +1234,6 @@ namespace Lucene.Net.Index
                     {
                         docs = ExtensibleCommandManager.Instance.Get(ExtensibleCommand.Spatial).ProcessOperation<IEnumerable<IEnumerable<IIndexableField>>>(new Operation() { Method = method, Arguments = arguments });
                         EnqueueOperation("WriteDocsToIndex", overload, new object[] { docs, arguments[2] as Analyzer });
-                        break;
                     }
                     break;
             }
@@ -1369,7 +1367,7 @@ namespace Lucene.Net.Index
             return enumerable;
         }
         #endregion
-        #region Reinitilization
+        #region Reinitialization
 
         public string ReInitialize(string objectUID, SurrogateNCacheDirectory directory, IndexWriterConfig config, CacheContext cacheContext, byte[] initialRPCCallInfo)
         {
