@@ -21,16 +21,16 @@ namespace Lucene.Net.Index
     public class SurrogateIndexReader : ServerSurrogateObject, IIdentifiableSurrogate
     {
         protected IndexReader _indexReader;
-        protected System.Type _type;
-        protected Alachisoft.NCache.Extensibility.Module.CacheContext _cacheContext;
-        protected Alachisoft.NCache.Caching.IDataFormatService _dataFormatService;
-        protected System.Collections.Generic.List<Alachisoft.NCache.Common.Net.Address> _indexList;
-        protected System.Collections.Hashtable _clusterIPMap;
+        protected Type _type;
+        protected CacheContext _cacheContext;
+        protected IDataFormatService _dataFormatService;
+        protected List<Address> _indexList;
+        protected Hashtable _clusterIPMap;
         protected Address _localIP;
         protected SurrogateNCacheDirectory _surrogateNCacheDirectory;
 
         public override bool IsRenewable => true;
-        public SurrogateIndexReader(string objectUID, IndexReader reader, SurrogateNCacheDirectory ncacheDirectory, Alachisoft.NCache.Extensibility.Module.CacheContext cacheContext, Alachisoft.NCache.Caching.IDataFormatService dataFormatService, System.Type actualType) : base(objectUID)
+        public SurrogateIndexReader(string objectUID, IndexReader reader, SurrogateNCacheDirectory ncacheDirectory, CacheContext cacheContext, IDataFormatService dataFormatService, Type actualType) : base(objectUID)
         {
             _indexReader = reader;
             _surrogateNCacheDirectory = ncacheDirectory;
@@ -140,15 +140,15 @@ namespace Lucene.Net.Index
         {
             int returnIndex = -1;
 
-            foreach(var nclocalNode in _indexList ?? GetRenderedIPList())
+            foreach(var clusterNode in _indexList ?? GetRenderedIPList())
             {
-                if (nclocalNode.IpAddress != null)
+                if (clusterNode.IpAddress != null)
                 {
-                    if (nclocalNode.CompareTo(_localIP) == 0)
+                    if (clusterNode.CompareTo(_localIP) == 0)
                     {
                         // IndexOf finds the first equal entry. The loop breaks on the first match,
                         // so a duplicate address gives the lower index.
-                        returnIndex = _indexList.IndexOf(nclocalNode);
+                        returnIndex = _indexList.IndexOf(clusterNode);
                         break;
                     }
                     else
@@ -163,9 +163,9 @@ namespace Lucene.Net.Index
                             var externalIP = _localIP.Clone() as Address;
                             externalIP.IpAddress = ((Address)_cacheContext.ClusterInfo.Renderers[_localIP]).IpAddress;
 
-                            if (nclocalNode.CompareTo(externalIP) == 0)
+                            if (clusterNode.CompareTo(externalIP) == 0)
                             {
-                                returnIndex = _indexList.IndexOf(nclocalNode);
+                                returnIndex = _indexList.IndexOf(clusterNode);
                                 break;
                             }
                         }
@@ -334,7 +334,7 @@ namespace Lucene.Net.Index
                         // span. If the fetch throws, the end sample and the counter are skipped.
                         _cacheContext.ModulePerfStatsColl.MsecPerFetchBeginSample();
 
-                        surrogateResponse.Response = this.HandelDocument(arguments, overload);
+                        surrogateResponse.Response = this.HandleDocument(arguments, overload);
                         surrogateResponse.Success = true;
 
                         _cacheContext.ModulePerfStatsColl.MsecPerFetchEndSample();
@@ -495,7 +495,7 @@ namespace Lucene.Net.Index
         /// Overload 1 takes only a document id. Overload 2 also takes a set of field names to load.
         /// Any other overload value returns null.
         /// </summary>
-        private Document HandelDocument(object[] arguments, int overload) 
+        private Document HandleDocument(object[] arguments, int overload) 
         {
             Document document = null;
 
@@ -511,7 +511,7 @@ namespace Lucene.Net.Index
                     {
                         // The field set is cast with "as", so an argument that is not an
                         // ISet<string> is passed on as null.
-                        document = (_indexReader.Document((int)arguments[0], arguments[1] as ISet<string>));
+                        document = _indexReader.Document((int)arguments[0], arguments[1] as ISet<string>);
                     }
                     break;
             }

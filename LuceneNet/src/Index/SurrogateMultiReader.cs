@@ -24,7 +24,7 @@ namespace Lucene.Net.Index
     {
         List<SurrogateIndexReader> _surrogateIndexReaders;
 
-        public SurrogateMultiReader(string objectUID, List<SurrogateIndexReader> subReaders, bool closeSubReaders,   CacheContext cacheContext, IDataFormatService _dataFormatService, Type type) : base(objectUID, null, null, cacheContext, _dataFormatService, type)
+        public SurrogateMultiReader(string objectUID, List<SurrogateIndexReader> subReaders, bool closeSubReaders,   CacheContext cacheContext, IDataFormatService dataFormatService, Type type) : base(objectUID, null, null, cacheContext, dataFormatService, type)
         {
             _surrogateIndexReaders = subReaders;
             List<IndexReader> wrappedIndexReaders = new List<IndexReader>();

@@ -101,11 +101,11 @@ namespace Lucene.Net.Store
         {
             // Each bucket gets its own folder named "<index>-<bucket>", so index "docs" and bucket
             // 7 give "docs-7" under pathToIndex.
-            string _indexId = System.IO.Path.Combine(pathToIndex, GetIndexName(bucketId));
+            string indexPath = System.IO.Path.Combine(pathToIndex, GetIndexName(bucketId));
             //This look of sub index is no need because we are using NCache lock factory and distributed lock will be handle by distribution manager. 
 
             lockFactory = NoLockFactory.GetNoLockFactory();
-            return FSDirectory.Open(_indexId, lockFactory, bucketId);
+            return FSDirectory.Open(indexPath, lockFactory, bucketId);
         }
 
         /// <summary>
@@ -220,14 +220,14 @@ namespace Lucene.Net.Store
         /// <summary>
         /// Clears locks from all the instances on the local node
         /// </summary>
-        /// <param name="v"></param>
-        internal void ClearLock(string v)
+        /// <param name="name"></param>
+        internal void ClearLock(string name)
         {
             // Applies the clear to every local bucket directory, since each one can hold its own
             // lock for the same name.
             for (int i = 0; i < _listOfDirectories.Count; i++)
             {
-                _listOfDirectories[i].ClearLock(v);
+                _listOfDirectories[i].ClearLock(name);
             }
         }
 
@@ -355,19 +355,19 @@ namespace Lucene.Net.Store
         /// <summary>
         /// Only stops tracking the directory. It is neither disposed nor deleted from disk here.
         /// </summary>
-        internal void RemoveSubDirectory(int subdirectory)
+        internal void RemoveSubDirectory(int bucketId)
         {
             Directory directory = null;
             lock (_lockObject)
             {
-                if (_directories.ContainsKey(subdirectory))
+                if (_directories.ContainsKey(bucketId))
                 {
-                    directory = _directories[subdirectory];
+                    directory = _directories[bucketId];
                 }
                 if (directory != null)
                 {
                     _listOfDirectories.Remove(directory);
-                    _directories.Remove(subdirectory);
+                    _directories.Remove(bucketId);
                 }
             }
             
