@@ -49,7 +49,6 @@ namespace Lucene.Net.Facet
         /// <returns>list of facets constructed</returns>
         public ICollection<Facets> PopulateFacets()
         {
-            int index = 0;
             // Stays true until some partition builds successfully. An ArgumentException is
             // rethrown only when every partition failed; one success makes the other failures be
             // dropped.
@@ -69,7 +68,6 @@ namespace Lucene.Net.Facet
                 {
                     hitException = ex;
                 }
-                index++;
             }
             // With no collectors at all, hitException stays null and an empty array is returned
             // instead of throwing.
@@ -104,7 +102,7 @@ namespace Lucene.Net.Facet
 
 
         // Overrides
-        #region Abtract Implementation
+        #region Abstract Implementation
         public override object WrappedInstance
         {
             get 
@@ -155,8 +153,8 @@ namespace Lucene.Net.Facet
                 case "GetSpecificValue":
                     {
                         var dim = (string)arguments[0];
-                        var Path = (string[])arguments[1];
-                        response.Response = _multiFacets.GetSpecificValue(dim, Path);
+                        var path = (string[])arguments[1];
+                        response.Response = _multiFacets.GetSpecificValue(dim, path);
                         break;
                     }
 

@@ -102,8 +102,6 @@ namespace Lucene.Net.Facet
         void ExecuteOperation(Operation operation)
         {
             var method = operation.Method;
-            var argumets = operation.Arguments;
-            var overload = operation.Overload;
             // Begin and end samples bracket the whole switch so each forwarded call is timed as a
             // write. An exception inside the switch skips the end sample.
             _cacheContext.ModulePerfStatsColl.MsecPerWriteBeginSample();
@@ -136,9 +134,9 @@ namespace Lucene.Net.Facet
         /// Runs a facet-collecting search against cache-side surrogates. Only overload 1 is
         /// handled; any other overload returns null.
         /// </summary>
-        public static Lucene.Net.Search.TopDocs Search(object[] arguments, int overload)
+        public static TopDocs Search(object[] arguments, int overload)
         {
-            Lucene.Net.Search.TopDocs result = null;
+            TopDocs result = null;
 
             switch (overload)
             {
@@ -147,8 +145,8 @@ namespace Lucene.Net.Facet
                         // Expected arguments: searcher surrogate, query, number of top documents,
                         // collector surrogate. The 'as' casts give null on a type mismatch instead
                         // of throwing.
-                        var searcher = (arguments[0] as Lucene.Net.Search.SurrogateIndexSearcher);
-                        var query = arguments[1] as Lucene.Net.Search.Query;
+                        var searcher = arguments[0] as SurrogateIndexSearcher;
+                        var query = arguments[1] as Query;
                         var nDocsToCollect = (int)arguments[2];
                         var collector = arguments[3] as SurrogateFacetsCollector;
 
@@ -157,7 +155,7 @@ namespace Lucene.Net.Facet
                         if(collector == null)
                             throw new NotImplementedException("Collectors other than FacetsCollector are not supported");
 
-                        Lucene.Net.Search.IndexSearcher luceneSearcher = searcher.WrappedInstance as Lucene.Net.Search.IndexSearcher;
+                        IndexSearcher luceneSearcher = searcher.WrappedInstance as IndexSearcher;
                         NCacheFacetsCollector nCollector = collector.WrappedInstance as NCacheFacetsCollector;
                         result = FacetsCollector.Search(luceneSearcher, query, nDocsToCollect, nCollector);
                         break;
